@@ -2169,9 +2169,12 @@ namespace DaldeTia
             // Allows 15 consecutive timeouts before the com-lost bit is raised.
             Timeout_Cpt = 15;
 
-            // check shunt
-            if (Current_driver == DriverOrProtocol.SIMULATION)
-                return (__ok__);
+            // check shunt : the SIMULATION driver is set here and no port is touched
+            if (driver_.ToUpper().CompareTo("SIMULATION") == 0)
+            {
+                DriverMidi = driver_;
+                return ((int)_Status);
+            }
 
             if (IsOpen)
             {
@@ -2301,9 +2304,9 @@ namespace DaldeTia
             {
                 f_BaudRateFailed = false;
 
-                // The rate can only change while the port is closed; otherwise the baudrate bit is
-                // set and the rate is kept.
-                if (!IsOpen)
+                // The rate can only change while the serial port is closed; otherwise the baudrate
+                // bit is set and the rate is kept. The SIMULATION driver touches no port.
+                if (!my_SerialPort.IsOpen)
                 {
                     int
                         v_uart;
@@ -3487,9 +3490,9 @@ namespace DaldeTia
                         }
                         else if ((octetLu_ & _b07_) == _b07_)
                         {
-                            // An XOFF with bit 7 set carries the input state in its low seven
-                            // bits; for example 0x81 gives X_Etat = 1 at the end of the frame.
-                            XoffState = octetLu_ & ~_b07_;
+                            // An XOFF with bit 7 set carries the input state; the byte is kept as
+                            // sent, for example 0x81 gives X_Etat = 0x81 at the end of the frame.
+                            XoffState = octetLu_;
                             Etat_Reception = __WAITXON_;
                         }
                         else
