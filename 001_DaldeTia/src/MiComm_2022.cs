@@ -3027,6 +3027,13 @@ namespace DaldeTia
         private void Emission_Thread(object _data)
         {
             {
+                // $--$ le set truandé : a late signal is dropped before the write, so that a quick
+                // reply to this command is not taken for it
+                if (ewh_SynchroThread.WaitOne(0))
+                {
+                    _cptBrut[(int)ComStatCPT.dbg]++;
+                }
+
                 try
                 {
                     my_SerialPort.Write((string)_data);
@@ -3040,12 +3047,6 @@ namespace DaldeTia
                 {
                     _cptBrut[(int)ComStatCPT.e_fd]++;
                     return;
-                }
-
-                // $--$ le set truandé
-                if (ewh_SynchroThread.WaitOne(0))
-                {
-                    _cptBrut[(int)ComStatCPT.dbg]++;
                 }
 
                 if (!ewh_SynchroThread.WaitOne(_Timeout))

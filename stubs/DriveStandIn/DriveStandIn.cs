@@ -192,7 +192,7 @@ namespace DaldeTia.Stubs
         //-----------------------------------------  XOFF-etendu : DMAC BMAC MICROMAC17 XON MIP
         class Drive
         {
-            const double Speed = 10000;   // pas par seconde des MOVE_ON
+            const double Speed = 5000;   // pas par seconde des MOVE_ON
 
             bool Power;
             double Pos0, Vel, Duration;
@@ -377,24 +377,33 @@ namespace DaldeTia.Stubs
                 }
             }
 
-            // Rnn reads register nn, Wnn=v writes it; MIMU echoes the line first
+            // Rnn reads register nn, Wnn=v writes it (no answer); MIMU echoes the line first and
+            // answers in 8 characters, a space when it has none
             public void Mi(string line)
             {
                 Match m = Regex.Match(line, @"^([RW])(\d\d)(?:=(\d+))?$");
-                string echo = Driver == "MIMU" ? line + "\r\n" : "";
                 int width = Driver == "MIMU" ? 8 : 10;
+                string answer;
                 if (!m.Success || (m.Groups[1].Value == "W") != m.Groups[3].Success)
                 {
-                    Write(echo, "!>");
+                    answer = "!";
                 }
                 else if (m.Groups[1].Value == "W")
                 {
                     Values[m.Groups[2].Value] = long.Parse(m.Groups[3].Value).ToString("D" + width);
-                    Write(echo, Driver == "MIMU" ? " >" : ">");
+                    answer = "";
                 }
                 else
                 {
-                    Write(echo, Values.ContainsKey(m.Groups[2].Value) ? Values[m.Groups[2].Value] : new string('0', width), ">");
+                    answer = Values.ContainsKey(m.Groups[2].Value) ? Values[m.Groups[2].Value] : new string('0', width);
+                }
+                if (Driver == "MIMU")
+                {
+                    Write(line + "\r\n", answer == "" ? " " : answer.PadRight(8), ">");
+                }
+                else
+                {
+                    Write(answer, ">");
                 }
             }
 
