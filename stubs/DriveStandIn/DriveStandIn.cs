@@ -198,7 +198,6 @@ namespace DaldeTia.Stubs
             double Pos0, Vel, Duration;
             readonly Stopwatch Clock = Stopwatch.StartNew();
             double T0;
-            readonly Dictionary<string, string> Vars = new Dictionary<string, string>();
 
             double Elapsed { get { return Clock.Elapsed.TotalSeconds - T0; } }
             double Position { get { return Pos0 + Vel * Math.Min(Elapsed, Duration); } }
@@ -224,7 +223,7 @@ namespace DaldeTia.Stubs
                 if (cmd == "MRE")
                 {
                     // A drive that resets answers nothing
-                    Power = false; Vel = 0; Pos0 = 0; Vars.Clear();
+                    Power = false; Vel = 0; Pos0 = 0;
                     return;
                 }
                 if (cmd == "RV" || cmd == "RVE")
@@ -259,32 +258,20 @@ namespace DaldeTia.Stubs
                 }
                 else if ((m = Regex.Match(cmd, @"^REA\s+(#\w+)$")).Success)
                 {
-                    string name = m.Groups[1].Value;
-                    if (name == "#POS" || name == "#POSITION")
-                    {
-                        reply = "#POSITION = " + ((long)Math.Round(Position)).ToString(CultureInfo.InvariantCulture);
-                    }
-                    else if (Vars.ContainsKey(name))
-                    {
-                        reply = name + " = " + Vars[name];
-                    }
-                    else
+                    if (m.Groups[1].Value != "#POS" && m.Groups[1].Value != "#POSITION")
                     {
                         Write(NACK, state, XON);
                         return;
                     }
+                    reply = "#POSITION = " + ((long)Math.Round(Position)).ToString(CultureInfo.InvariantCulture);
                 }
                 else if ((m = Regex.Match(cmd, @"^(#\w+)\s*:?=\s*([+-]?\d+)$")).Success)
                 {
-                    string name = m.Groups[1].Value;
-                    if (name == "#POS" || name == "#POSITION")
+                    // Other variables (#TRA ...) are taken and play no part here
+                    if (m.Groups[1].Value == "#POS" || m.Groups[1].Value == "#POSITION")
                     {
                         Rebase();
                         Pos0 = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-                    }
-                    else
-                    {
-                        Vars[name] = m.Groups[2].Value;
                     }
                 }
                 else
@@ -326,11 +313,12 @@ namespace DaldeTia.Stubs
 
             public void Answer(string payload)
             {
+                // AA II SS PPPPPPPP, the address being optional
                 string adr = payload.Length >= 14 ? payload.Substring(0, 2) : "00";
-                string body = payload.Length >= 12 ? payload.Substring(payload.Length - 12) : "";
+                string body = payload.Length >= 12 ? payload.Substring(payload.Length - 12) : "??????";
                 int index, sub;
                 uint param;
-                if (!int.TryParse(body.Substring(0, Math.Min(2, body.Length)), NumberStyles.HexNumber, null, out index) ||
+                if (!int.TryParse(body.Substring(0, 2), NumberStyles.HexNumber, null, out index) ||
                     !int.TryParse(body.Substring(2, 2), NumberStyles.HexNumber, null, out sub) ||
                     !uint.TryParse(body.Substring(4), NumberStyles.HexNumber, null, out param) || !Known(index))
                 {
