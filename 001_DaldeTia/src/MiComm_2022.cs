@@ -133,8 +133,8 @@ namespace DaldeTia
             f_RecepIsDone;
 
 
-        //  Must be EWH
-        private static
+        //  Must be EWH, one per instance and port
+        private
             EventWaitHandle ewh_SynchroThread;
 
         private System.IO.Ports.SerialPort my_SerialPort;
@@ -148,7 +148,7 @@ namespace DaldeTia
         private int
             Idx_BufCom, Cpt_BufCom;
 
-        private byte
+        private int
             Idx_Analyse;
 
         private int
@@ -1351,7 +1351,7 @@ namespace DaldeTia
                             int.TryParse(Param_.Substring(6, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out _dg);
 
                             string
-                                _md_sens = (_sens == 0) ? "n " : "n ",
+                                _md_sens = (_sens == 0) ? "n " : "p ",
                                 _md_mode = "mn";
 
                             switch (_mode)
@@ -2195,14 +2195,17 @@ namespace DaldeTia
             Idx_Analyse = 0;
 
             // Evenement lecture au plus tot !!    (anticiper la reception ?)
+            // Removed first : an Open that failed left it added, with no Close to remove it
+            my_SerialPort.DataReceived -= Reception;
             my_SerialPort.DataReceived += Reception;
 
             // $--$ 23/09
             PortName = portname_;
             // The driver must be set before the baud rate, because setting the driver loads that
-            // driver's default rate, which the explicit rate then overrides.
+            // driver's default rate, which an explicit rate then overrides (null keeps the default).
             DriverMidi = driver_;
-            BaudRate = baudrate_;
+            if (baudrate_ != null)
+                BaudRate = baudrate_;
 
             if (f_BaudRateFailed | f_PortNameFailed | f_ProtocoleFailed)
             {
@@ -2248,7 +2251,7 @@ namespace DaldeTia
         /// \ingroup Communication
         public int Open(string driver_)
         {
-            return Open(driver_, PortName, BaudRate);
+            return Open(driver_, PortName, null);
         }
 
         /// <summary>

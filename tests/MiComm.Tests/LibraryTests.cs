@@ -31,6 +31,15 @@ namespace DaldeTia.Tests
         }
 
         [Fact]
+        public void Open_with_a_driver_alone_takes_its_rate()
+        {
+            MiComm_2022 com = new MiComm_2022();
+            Assert.Equal("38400", com.BaudRate);
+            Assert.Equal(0x8100, com.Open("MIBL"));
+            Assert.Equal("115200", com.BaudRate);
+        }
+
+        [Fact]
         public void TimeOut_outside_its_range_is_refused_and_Send_needs_Open()
         {
             MiComm_2022 com = new MiComm_2022("mac23");

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DaldeTia.Tests
@@ -55,6 +56,25 @@ namespace DaldeTia.Tests
             Assert.Equal(0x0001, com.Send("00RVE"));
         }
 
+        //-----------------------------------------  L8 connection
+        [Fact]
+        public void Two_instances_wait_each_for_its_own_reply()
+        {
+            using StandIn dmac = new StandIn("DMAC");
+            using StandIn mibl = new StandIn("MIBL");
+            MiComm_2022 com = dmac.Open("DMAC");
+            MiComm_2022 other = mibl.Open("MIBL");
+            int silent = 0;
+            Thread wait = new Thread(() => silent = com.Send("00MRE"));
+            wait.Start();
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.Equal(0x0001, other.Send("R00"));
+            }
+            wait.Join();
+            Assert.Equal(0xA000, silent);
+        }
+
         //-----------------------------------------  L2 XON / XONERREUR
         [Fact]
         public void Expert_frames_XONERREUR_and_SM4F_host_ACK()
@@ -108,7 +128,7 @@ namespace DaldeTia.Tests
             com.Send("00qb");
             Assert.Equal("00eb bn:" + 0x23232323 + " bp:" + 0x22222222, com.Reponse);
             com.Send("00ql");
-            Assert.Equal("00el  wl:41 wh:252 wt:10840 gi:30 dg:38 md:n mn", com.Reponse);
+            Assert.Equal("00el  wl:41 wh:252 wt:10840 gi:30 dg:38 md:p mn", com.Reponse);   // direction field 2
             Assert.Equal(0x0003, com.Send("00qv"));
             Assert.Equal("00ev 24242424 " + "MAC23 stand-in v1.0".PadRight(64), com.Reponse);
             Assert.Equal(17, device.Received.Count(f => f.StartsWith("0029") || f.StartsWith("0024")));
@@ -165,6 +185,12 @@ namespace DaldeTia.Tests
             Assert.Equal(":01r10=500.\r", com.Reponse);
             Assert.Equal(new[] { ":01w10=500,", ":01r10=0," }, device.Received);
             Assert.Equal(0x8801, com.Send("01z"));
+
+            // A reply longer than 255 bytes before its LF
+            string digits = new string('7', 300);
+            Assert.Equal(0x0001, com.Send("01w11=" + digits));
+            Assert.Equal(0x0001, com.Send("01r11"));
+            Assert.StartsWith(":01r11=" + digits.Substring(0, 200), com.Reponse);
         }
 
         [Fact]
