@@ -119,6 +119,7 @@ namespace MiComv2022_MicroMac
                                                 MyCom.Send("00REA #POS");
                                                 Output("myCom.Send(\"00MOVE_ON -5000 then 00REA #POS\") ", " Status= " + Cr.ToString("X4") + "   " + MyCom.Reponse +"\n");
                                                 }
+                                            }
                                             Display("");
                                             Display("the MICROMAC17 is running from position = 10000 to 5000\n");
 
@@ -143,7 +144,6 @@ namespace MiComv2022_MicroMac
                                                                 }
                                                         Thread.Sleep(80);
                                                     }
-                                        }
                          }
 
                         // Always end with POWER OFF command

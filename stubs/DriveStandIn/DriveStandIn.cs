@@ -192,7 +192,8 @@ namespace DaldeTia.Stubs
         //-----------------------------------------  XOFF-etendu : DMAC BMAC MICROMAC17 XON MIP
         class Drive
         {
-            const double Speed = 5000;   // pas par seconde des MOVE_ON
+            // pas par seconde des MOVE_ON ; DRIVE_STANDIN_SPEED stands in for a faster drive
+            static readonly double Speed = double.Parse(Environment.GetEnvironmentVariable("DRIVE_STANDIN_SPEED") ?? "5000", CultureInfo.InvariantCulture);
 
             bool Power;
             double Pos0, Vel, Duration;

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -102,6 +103,15 @@ namespace DaldeTia.Tests
             Match last = Regex.Match(output, @"Position =(\d+)\n\n\nPower OFF");
             Assert.True(last.Success && int.Parse(last.Groups[1].Value) < 5010, output);
             Assert.Equal("POWER OFF", device.Received[^1]);
+
+            // A faster drive takes the second move at once: its end is still awaited before POWER OFF
+            Environment.SetEnvironmentVariable("DRIVE_STANDIN_SPEED", "10000000");
+            using StandIn fast = new StandIn("MICROMAC17");
+            Environment.SetEnvironmentVariable("DRIVE_STANDIN_SPEED", null);
+            output = Session(fast, "006_MiComv2022MicroMac/src", "BririTro", "[Y/N] ?", "[ESC]");
+            Assert.DoesNotContain("try again", output);
+            last = Regex.Match(output, @"Position =(\d+)\n\n\nPower OFF");
+            Assert.True(last.Success && int.Parse(last.Groups[1].Value) < 5010, output);
         }
 
         [Fact]
