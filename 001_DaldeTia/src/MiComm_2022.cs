@@ -1857,7 +1857,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.SM4F;
 
                 // Ref. driver
-                RefDriver = 9074;
+                RefDriver = CTE_MiCom2022.__SM4F__;
                 DelegateSur_Analyse = Analyse_XON_XONERREUR;
 
                 f_Need_Check_LG_CHK = true;
@@ -1875,7 +1875,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.XON;
 
                 // Ref. driver
-                RefDriver = 9062;
+                RefDriver = CTE_MiCom2022.__XON_BOOT__;
                 DelegateSur_Analyse = Analyse_XOFFETENDU;
 
                 f_Need_Check_LG_CHK = true;
@@ -1891,7 +1891,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.MIMU;
 
                 // Ref. driver
-                RefDriver = 9244;
+                RefDriver = CTE_MiCom2022.__MIMU__;
                 DelegateSur_Analyse = Analyse_MIMU;
 
                 f_Need_Check_LG_CHK = false;
@@ -1907,7 +1907,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.MIBL;
 
                 // Ref. driver
-                RefDriver = 9245;
+                RefDriver = CTE_MiCom2022.__MIBL__;
                 DelegateSur_Analyse = Analyse_MIBL0505;
 
                 f_Need_Check_LG_CHK = false;
@@ -1923,7 +1923,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.MIP;
 
                 // Ref. driver
-                RefDriver = 9246;
+                RefDriver = CTE_MiCom2022.__MIP505_S1__;
                 DelegateSur_Analyse = Analyse_XOFFETENDU;
 
                 f_Need_Check_LG_CHK = true;
@@ -1939,7 +1939,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.DMAC;
 
                 // Ref. driver
-                RefDriver = 9243;
+                RefDriver = CTE_MiCom2022.__BDU_MAC__;
                 DelegateSur_Analyse = Analyse_XOFFETENDU;
 
                 f_Need_Check_LG_CHK = true;
@@ -1955,7 +1955,7 @@ namespace DaldeTia
                 Current_driver = DriverOrProtocol.BMAC;
 
                 // Ref. driver
-                RefDriver = 9243;
+                RefDriver = CTE_MiCom2022.__BDU_MAC__;
                 DelegateSur_Analyse = Analyse_XOFFETENDU;
 
                 f_Need_Check_LG_CHK = true;
@@ -1976,7 +1976,7 @@ namespace DaldeTia
                 f_ContextIsMac = false;
 
                 // Ref. driver
-                RefDriver = 9062;
+                RefDriver = CTE_MiCom2022.__XON_BOOT__;
                 _Timeout = 1000;
                 BaudRate = "115200";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -1993,7 +1993,7 @@ namespace DaldeTia
                 f_ContextIsMac = true;
 
                 // Ref. driver
-                RefDriver = 9138;
+                RefDriver = CTE_MiCom2022.__MAC23__;
                 _Timeout = __TIMEOUT_MAC23__;
                 BaudRate = "38400";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2010,7 +2010,7 @@ namespace DaldeTia
                 f_ContextIsMac = true;
 
                 // Ref. driver
-                RefDriver = 9142;
+                RefDriver = CTE_MiCom2022.__MAC34__;
                 _Timeout = __TIMEOUT_MAC23__;
                 BaudRate = "38400";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2028,7 +2028,7 @@ namespace DaldeTia
                 f_ContextIsMac = false;
 
                 // Ref. driver
-                RefDriver = 9146;
+                RefDriver = CTE_MiCom2022.__SERIMER__;
                 _Timeout = __TIMEOUT_DEFAUT__;
                 BaudRate = "9600";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2045,7 +2045,7 @@ namespace DaldeTia
                 f_ContextIsMac = false;
 
                 // Ref. driver
-                RefDriver = 9243;
+                RefDriver = CTE_MiCom2022.__BDU_MAC__;
                 _Timeout = 5000;
                 BaudRate = "38400";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2062,7 +2062,7 @@ namespace DaldeTia
                 f_ContextIsMac = false;
 
                 // Ref. driver
-                RefDriver = 8600;
+                RefDriver = CTE_MiCom2022.__DPM8600__;
                 _Timeout = __TIMEOUT_DEFAUT__;
                 BaudRate = "9600";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2079,7 +2079,7 @@ namespace DaldeTia
                 f_ContextIsMac = false;
 
                 // Ref. driver
-                RefDriver = 3842;
+                RefDriver = CTE_MiCom2022.__MACEXPERT__;
                 _Timeout = __TIMEOUT_MAC23__;
                 BaudRate = "38400";
                 Reset(Flag.cs_PROTOCOLEFAILED);
@@ -2167,7 +2167,7 @@ namespace DaldeTia
             _Status = __ok__;
 
             // Allows 15 consecutive timeouts before the com-lost bit is raised.
-            Timeout_Cpt = 15;
+            Timeout_Cpt = __TIMEOUT_CPTMAX__;
 
             // check shunt : the SIMULATION driver is set here and no port is touched
             if (driver_.ToUpper().CompareTo("SIMULATION") == 0)
@@ -2603,7 +2603,7 @@ namespace DaldeTia
 
             f_RecepIsDone = false;
 
-            Timeout_Cpt = 15;
+            Timeout_Cpt = __TIMEOUT_CPTMAX__;
 
             XoffState = 0;
             Etat_Reception = __WAITACK_;
@@ -2742,7 +2742,7 @@ namespace DaldeTia
             Reset(Flag.cs_SYSTEM);
 
             // $--$ 09/05/10
-            Timeout_Cpt = 15;
+            Timeout_Cpt = __TIMEOUT_CPTMAX__;
 
             Set(Flag.cs_UNEXPECTED, f_TrameEWU);
 
@@ -2857,7 +2857,7 @@ namespace DaldeTia
                     }
 
                     // MIP
-                    if (RefDriver == 9246)
+                    if (RefDriver == CTE_MiCom2022.__MIP505_S1__)
                     {
                         if (_lng != 15)
                         {
@@ -2866,7 +2866,7 @@ namespace DaldeTia
                     }
                     // MAC23 / MAC34
                     else
-                        if (RefDriver == 9138 | RefDriver == 9142)
+                        if (RefDriver == CTE_MiCom2022.__MAC23__ | RefDriver == CTE_MiCom2022.__MAC34__)
                     {
                         // MAC23 and MAC34 replies must have a payload of 11 characters: a two-char
                         // address, a separator and eight hex digits, as sliced below.
@@ -2920,7 +2920,7 @@ namespace DaldeTia
                 else
                 {
                     //---------------------  Special MIBL
-                    if (RefDriver == 9245 && NbRecepChar != 10)
+                    if (RefDriver == CTE_MiCom2022.__MIBL__ && NbRecepChar != 10)
                     {
                         Set(Flag.cs_ERRLNG, true);
                         _cptBrut[(int)ComStatCPT.BadLng]++;
@@ -2928,7 +2928,7 @@ namespace DaldeTia
                     }
 
                     //---------------------  Special MIMU
-                    if (RefDriver == 9244 && NbRecepChar != 8)
+                    if (RefDriver == CTE_MiCom2022.__MIMU__ && NbRecepChar != 8)
                     {
                         Set(Flag.cs_ERRLNG, true);
                         _cptBrut[(int)ComStatCPT.BadLng]++;
@@ -2941,23 +2941,23 @@ namespace DaldeTia
             if (Is(Flag.cs_REPONSE))
             {
                 // MIP
-                if (RefDriver == 9246)
+                if (RefDriver == CTE_MiCom2022.__MIP505_S1__)
                 {
                     RepBrute = new string(Recep, 4, 15);
                 }
                 // MIBL
-                if (RefDriver == 9245)
+                if (RefDriver == CTE_MiCom2022.__MIBL__)
                 {
                     RepBrute = new string(Recep, 0, NbRecepChar);
                 }
                 // MIMU
-                if (RefDriver == 9244)
+                if (RefDriver == CTE_MiCom2022.__MIMU__)
                 {
                     RepBrute = new string(Recep, 0, NbRecepChar);
                 }
                 else
                     // XON
-                    if (RefDriver == 9062)
+                    if (RefDriver == CTE_MiCom2022.__XON_BOOT__)
                 {
                     // The stored frame is STX, three length digits, payload, two checksum digits
                     // and the ETX byte (the XON end byte is not stored), so NbRecepChar - 7 is the
@@ -2966,19 +2966,19 @@ namespace DaldeTia
                 }
                 else
                         // SM4F
-                        if (RefDriver == 9074)
+                        if (RefDriver == CTE_MiCom2022.__SM4F__)
                 {
                     RepBrute = new string(Recep, 4, (NbRecepChar - 7));
                 }
                 else
                             // DMAC
-                            if (RefDriver == 9243)
+                            if (RefDriver == CTE_MiCom2022.__BDU_MAC__)
                 {
                     RepBrute = new string(Recep, 4, (NbRecepChar - 7));
                 }
                 else
                                 // SERIMER
-                                if (RefDriver == 9146)
+                                if (RefDriver == CTE_MiCom2022.__SERIMER__)
                 {
                     // The SERIMER frame ends on ETX, which is not stored, so only 6 characters
                     // surround the payload.
@@ -2986,7 +2986,7 @@ namespace DaldeTia
                 }
                 else
                                     // MAC23 / MAC34
-                                    if (RefDriver == 9138 | RefDriver == 9142)
+                                    if (RefDriver == CTE_MiCom2022.__MAC23__ | RefDriver == CTE_MiCom2022.__MAC34__)
                 {
                     // explícitement pour "2 long version" :)
                     RepBrute = new string(Recep, 4, (NbRecepChar - 7));
@@ -3009,13 +3009,13 @@ namespace DaldeTia
                 }
                 else
                                         // DPM8600
-                                        if (RefDriver == 8600)
+                                        if (RefDriver == CTE_MiCom2022.__DPM8600__)
                 {
                     RepBrute = new string(Recep, 0, NbRecepChar);
                 }
                 else
                                                 // Mac Expert
-                                                if (RefDriver == 3842)
+                                                if (RefDriver == CTE_MiCom2022.__MACEXPERT__)
                 {
                     RepBrute = new string(Recep, 4, (NbRecepChar - 7));
                 }
@@ -3146,7 +3146,7 @@ namespace DaldeTia
                 Detect_Fin_Trame = (Idx_Analyse == Idx_BufCom);
 
                 // LF	0x 0A
-                if (octetLu_ == 0x0A)
+                if (octetLu_ == __LF__)
                 {
                     Fin_Trame = true;
                     f_RecepIsDone = true;
@@ -3159,7 +3159,7 @@ namespace DaldeTia
                 }
 
                 // !	0x 21
-                if (octetLu_ == 0x21)
+                if (octetLu_ == __MISTAKE__)
                 {
                     f_TrameEWU = true;
                 }
@@ -3222,7 +3222,7 @@ namespace DaldeTia
                 }
 
                 // !	0x 21
-                if (octetLu_ == 0x21)
+                if (octetLu_ == __MISTAKE__)
                 {
                     f_TrameEWU = true;
                 }
@@ -3270,7 +3270,7 @@ namespace DaldeTia
 
                     // A space just before the prompt means an empty reply. Otherwise the 8
                     // characters before the prompt are taken as the reply.
-                    if (BUFCOM[Idx_Analyse - 2] == 0x20)
+                    if (BUFCOM[Idx_Analyse - 2] == __SPACE__)
                     {
                         Reception_BRUT[0] = (char)0;
                         NbRecepChar = 0;
@@ -3290,7 +3290,7 @@ namespace DaldeTia
                 }
 
                 // !	0x 21
-                if (octetLu_ == 0x21)
+                if (octetLu_ == __MISTAKE__)
                 {
                     f_TrameEWU = true;
                 }
@@ -3326,7 +3326,7 @@ namespace DaldeTia
             {
 
                 octetLu_ = BUFCOM[Idx_Analyse++];
-                octetETX = (octetLu_ == 3);
+                octetETX = (octetLu_ == __ETX__);
                 Detect_Fin_Trame = (Idx_Analyse == Idx_BufCom);
 
                 switch (Etat_Reception)
@@ -3353,10 +3353,10 @@ namespace DaldeTia
                             f_TrameEWU = true;
                             octetETX = true;
 
-                            _DetailCr = 1;
+                            _DetailCr = __NAK_for_acq;
                             if (octetLu_ != __NACK__)
                             {
-                                _DetailCr = 2;
+                                _DetailCr = __OTHER_for_acq;
                             }
                         }
                         break;
@@ -3373,7 +3373,7 @@ namespace DaldeTia
                         else if (!octetETX)
                         {
                             f_TrameEWU = true;
-                            _DetailCr |= _b09_;
+                            _DetailCr |= __OTHER_for_XON;
                             Etat_Reception = __WAITEND_;
                         }
                         break;
@@ -3461,17 +3461,17 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 1;
+                            _DetailCr = __NAK_for_acq;
                         }
                         else if (octetETX)
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 4;
+                            _DetailCr = __XON_for_acq;
                         }
                         else
                         {
-                            _DetailCr = 2;
+                            _DetailCr = __OTHER_for_acq;
                             f_TrameEWU = true;
                             Etat_Reception = __WAITEND_;
                         }
@@ -3484,13 +3484,13 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b04_;
+                            _DetailCr |= __XOFFERR;
                         }
                         else if (octetETX)
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b05_;
+                            _DetailCr |= __XON_for_XOFF;
                         }
                         else if ((octetLu_ & _b07_) == _b07_)
                         {
@@ -3503,7 +3503,7 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b06_;
+                            _DetailCr |= __OTHER_for_XOFF;
                         }
                         break;
 
@@ -3519,7 +3519,7 @@ namespace DaldeTia
                         else if (!octetETX)
                         {
                             f_TrameEWU = true;
-                            _DetailCr |= _b09_;
+                            _DetailCr |= __OTHER_for_XON;
                         }
                         break;
 
@@ -3600,17 +3600,17 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 1;
+                            _DetailCr = __NAK_for_acq;
                         }
                         else if (octetETX)
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 4;
+                            _DetailCr = __XON_for_acq;
                         }
                         else
                         {
-                            _DetailCr = 2;
+                            _DetailCr = __OTHER_for_acq;
                             f_TrameEWU = true;
                             Etat_Reception = __WAITEND_;
                         }
@@ -3626,13 +3626,13 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b05_;
+                            _DetailCr |= __XON_for_XOFF;
                         }
                         else
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b06_;
+                            _DetailCr |= __OTHER_for_XOFF;
                         }
                         break;
 
@@ -3648,7 +3648,7 @@ namespace DaldeTia
                         else if (!octetETX)
                         {
                             f_TrameEWU = true;
-                            _DetailCr |= _b09_;
+                            _DetailCr |= __OTHER_for_XON;
 
                         }
                         break;
@@ -3712,8 +3712,8 @@ namespace DaldeTia
                 // 2021-09   0x00 -> 0x21
                 if (octetLu_ == 0)
                 {
-                    octetLu_ = 0x21;
-                    _DetailCr |= _b11_;
+                    octetLu_ = __MISTAKE__;
+                    _DetailCr |= __NULL_IN_TRAME__;
                 }
 
                 // The frame ends on XON or on XONERREUR; the latter also marks the reply as
@@ -3739,19 +3739,19 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 1;
+                            _DetailCr = __NAK_for_acq;
 
                         }
                         else if (octetETX)
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXOFF_;
-                            _DetailCr = 4;
+                            _DetailCr = __XON_for_acq;
 
                         }
                         else
                         {
-                            _DetailCr = 2;
+                            _DetailCr = __OTHER_for_acq;
                             f_TrameEWU = true;
                             Etat_Reception = __WAITEND_;
                         }
@@ -3769,14 +3769,14 @@ namespace DaldeTia
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b05_;
+                            _DetailCr |= __XON_for_XOFF;
 
                         }
                         else
                         {
                             f_TrameEWU = true;
                             Etat_Reception = __WAITXON_;
-                            _DetailCr |= _b06_;
+                            _DetailCr |= __OTHER_for_XOFF;
                         }
                         break;
 
@@ -3793,7 +3793,7 @@ namespace DaldeTia
                         else if (!octetETX)
                         {
                             f_TrameEWU = true;
-                            _DetailCr |= _b09_;
+                            _DetailCr |= __OTHER_for_XON;
                         }
                         break;
 
@@ -3809,7 +3809,7 @@ namespace DaldeTia
                             if (idx_ReceptionBRUT == __LG_TRAMEXONXOFF__)
                             {
                                 idx_ReceptionBRUT--;
-                                _DetailCr |= _b10_; //  *_1024_
+                                _DetailCr |= __OVERFLOW__; //  *_1024_
                             }
                         }
                         break;
@@ -3826,7 +3826,7 @@ namespace DaldeTia
                     if (octetLu_ == __XONERREUR__) //  XONERR
                     {
                         f_TrameEWU = true;
-                        _DetailCr |= _b12_;
+                        _DetailCr |= __XONisERREUR__;
 
                     }
                     Fin_Trame = true;
