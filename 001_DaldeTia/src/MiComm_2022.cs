@@ -652,10 +652,7 @@ namespace DaldeTia
             {
                 if (_item.CompareTo(_code) == 0)
                 {
-                    string
-                        _Match = _item;
-
-                    _mlc = (MacListeCmde)Enum.Parse(typeof(MacListeCmde), _Match);
+                    _mlc = (MacListeCmde)Enum.Parse(typeof(MacListeCmde), _item);
                     return true;
                 }
             }
@@ -667,10 +664,7 @@ namespace DaldeTia
                 {
                     if (_item.CompareTo(_code) == 0)
                     {
-                        string
-                            _Match = _item;
-
-                        _mlc = (MacListeCmde)Enum.Parse(typeof(MacListeCmde), _Match);
+                        _mlc = (MacListeCmde)Enum.Parse(typeof(MacListeCmde), _item);
                         return true;
                     }
                 }
@@ -1052,12 +1046,10 @@ namespace DaldeTia
             switch (_prerequis)
             {
                 case PreRequis_GIQL:
-                    int
-                        _zero = 0;
                     // The processing code is kept so the reply can be recognised and its first
                     // byte stored in Data_giql.
                     ListeTraitement[IndexListe] = _prerequis;
-                    ListeCmde[IndexListe] = GenereCommande(_prerequis, 0x40, _zero.ToString( "X8" ));
+                    ListeCmde[IndexListe] = GenereCommande(_prerequis, 0x40, "00000000");
                     IndexListe++;
                     break;
                 default:
@@ -1506,26 +1498,26 @@ namespace DaldeTia
 
         private const uint
 
-            __b_Rst_REPONSE__  = (uint)~(__b_Set_REPONSE__),
-            __b_Rst_TIMEOUT__  = (uint)~(__b_Set_TIMEOUT__),
-            __b_Rst_SYSTEM_ERROR__ = (uint)~(__b_Set_SYSTEM_ERROR__),
-            __b_Rst_UNEXPECTED__ = (uint)~(__b_Set_UNEXPECTED__),
-            __b_Rst_COMLOST__ = (uint)~(__b_Set_COMLOST__),
-            __b_Rst_ERROR_LNG__ = (uint)~(__b_Set_ERROR_LNG__),
-            __b_Rst_ERROR_CHK__ = (uint)~(__b_Set_ERROR_CHK__),
+            __b_Rst_REPONSE__  = ~__b_Set_REPONSE__,
+            __b_Rst_TIMEOUT__  = ~__b_Set_TIMEOUT__,
+            __b_Rst_SYSTEM_ERROR__ = ~__b_Set_SYSTEM_ERROR__,
+            __b_Rst_UNEXPECTED__ = ~__b_Set_UNEXPECTED__,
+            __b_Rst_COMLOST__ = ~__b_Set_COMLOST__,
+            __b_Rst_ERROR_LNG__ = ~__b_Set_ERROR_LNG__,
+            __b_Rst_ERROR_CHK__ = ~__b_Set_ERROR_CHK__,
 
-            __b_Rst_OVERRANGE__ = (uint)~(__b_Set_OVERRANGE__),
-            __b_Rst_MACCONVERTER__ = (uint)~(__b_Set_MACCONVERTER__),
-            __b_Rst_ERRMACCONVERTER__ = (uint)~(__b_Set_ERRMACCONVERTER__),
+            __b_Rst_OVERRANGE__ = ~__b_Set_OVERRANGE__,
+            __b_Rst_MACCONVERTER__ = ~__b_Set_MACCONVERTER__,
+            __b_Rst_ERRMACCONVERTER__ = ~__b_Set_ERRMACCONVERTER__,
 
-            __b_Rst_OPEN__ = (uint)~(__b_Set_OPEN__),
-            __b_Rst_CLOSE__ = (uint)~(__b_Set_CLOSE__),
+            __b_Rst_OPEN__ = ~__b_Set_OPEN__,
+            __b_Rst_CLOSE__ = ~__b_Set_CLOSE__,
 
-            __b_Rst_PROTOCOLE__  = (uint)~(__b_Set_PROTOCOLE__),
-            __b_Rst_PORTNAME__  = (uint)~(__b_Set_PORTNAME__),
-            __b_Rst_BAUDRATE__  = (uint)~(__b_Set_BAUDRATE__),
+            __b_Rst_PROTOCOLE__  = ~__b_Set_PROTOCOLE__,
+            __b_Rst_PORTNAME__  = ~__b_Set_PORTNAME__,
+            __b_Rst_BAUDRATE__  = ~__b_Set_BAUDRATE__,
 
-            __b_Rst_FAILED__  = (uint)~(__b_Set_FAILED__);
+            __b_Rst_FAILED__  = ~__b_Set_FAILED__;
 
         //--------------------------------------------  Set: Variables
         private uint
@@ -2850,7 +2842,7 @@ namespace DaldeTia
                 {
 
                     // Check LNG
-                    int _lng = (((char)Recep[1]) - 0x30) * 100 + (((char)Recep[2]) - 0x30) * 10 + (((char)Recep[3]) - 0x30);
+                    int _lng = (Recep[1] - 0x30) * 100 + (Recep[2] - 0x30) * 10 + (Recep[3] - 0x30);
                     if (_lng <= 0)
                     {
                         Set(Flag.cs_ERRLNG, true);
