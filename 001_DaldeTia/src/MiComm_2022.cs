@@ -495,10 +495,10 @@ namespace DaldeTia
             char[]
                 _car = new char[4];
 
-            _car[3] = (char)(Value & _IMAX_MAC23_);
-            _car[2] = (char)((Value >> 8) & _IMAX_MAC23_);
-            _car[1] = (char)((Value >> 16) & _IMAX_MAC23_);
-            _car[0] = (char)((Value >> 24) & _IMAX_MAC23_);
+            _car[3] = (char)(Value & 0xFF);
+            _car[2] = (char)((Value >> 8) & 0xFF);
+            _car[1] = (char)((Value >> 16) & 0xFF);
+            _car[0] = (char)((Value >> 24) & 0xFF);
 
             return new string(_car);
         }
@@ -1111,7 +1111,7 @@ namespace DaldeTia
             get
             {
                 if (!f_Mac34orMac23)
-                    return Index_ql_1;
+                    return 37;
                 else
                     return 8;
             }
@@ -2554,8 +2554,8 @@ namespace DaldeTia
 
 
 
-        //-------------------------------------------  INIT des Globales (passe 3)
-        #region //------------------------------------------------ INIT des Globales (passe 3)
+        //-------------------------------------------  INIT des Globales
+        #region //------------------------------------------------ INIT des Globales
 
         //********************************* Initialisation_des_Globales
         private void Initialisation_des_Globales()
@@ -2602,10 +2602,10 @@ namespace DaldeTia
 
         } // Initialisation_des_Globales
 
-        #endregion //----------------------------  INIT des Globales (passe 3)
+        #endregion //----------------------------  INIT des Globales
 
-        //-------------------------------------------  INIT des Structures (passe 4)
-        #region //------------------------------------------------ INIT des Structures (passe 4)
+        //-------------------------------------------  INIT des Structures
+        #region //------------------------------------------------ INIT des Structures
 
         //********************************* Create_Structures
         private void Create_Structures()
@@ -2630,7 +2630,7 @@ namespace DaldeTia
 
         }   // Create_Structures
 
-        #endregion //----------------------------  INIT des Structures (passe 4)
+        #endregion //----------------------------  INIT des Structures
 
 
 
@@ -2768,7 +2768,7 @@ namespace DaldeTia
             {
                 _CheckSum += _theData[_index];
             }
-            return (_CheckSum &= _IMAX_MAC23_);
+            return _CheckSum & 0xFF;
         }
 
         //************************************************** Formattage
@@ -2862,7 +2862,7 @@ namespace DaldeTia
                     {
                         // MAC23 and MAC34 replies must have a payload of 11 characters: a two-char
                         // address, a separator and eight hex digits, as sliced below.
-                        if (_lng != Index_di)
+                        if (_lng != 11)
                         {
                             Set(Flag.cs_ERRLNG, true);
                         }
@@ -2887,7 +2887,7 @@ namespace DaldeTia
                     {
                         My_Chk += Recep[i + 4];
                     }
-                    My_Chk &= _IMAX_MAC23_;
+                    My_Chk &= 0xFF;
 
                     // get check
                     int
