@@ -21,9 +21,7 @@ namespace RalteRix
 				Display(comName+" will be use as COM");
 				}
 
-#pragma warning disable CS0219
 			int status;
-#pragma warning restore CS0219
 
 
 

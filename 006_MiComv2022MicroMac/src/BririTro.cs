@@ -17,7 +17,7 @@ namespace MiComv2022_MicroMac
             //
             DaldeTia.MiComm_2022 MyCom = new MiComm_2022();
             int Cr;
-            string s, TroiskeyDN;
+            string ComName, Question;
 
             Console.BackgroundColor = ConsoleColor.White;
             Console.ForegroundColor = ConsoleColor.Black;
@@ -33,14 +33,14 @@ namespace MiComv2022_MicroMac
             if (cmdLine.Length >1)
             {
                 Display(cmdLine[1] + " founded in argument list : used as ComName");
-                s = cmdLine[1];
+                ComName = cmdLine[1];
             }
             else
             {
                 Console.Write("no ComName ref in command line argument : ");
                 Console.Write("input a ComName >");
                 // The port name is passed to Open exactly as typed, with no checks.
-                s = Console.ReadLine();
+                ComName = Console.ReadLine();
             }
 
             // Open the COM stream driver
@@ -50,7 +50,7 @@ namespace MiComv2022_MicroMac
             Display("Open  , select DRIVER , PortCOM , and baudrate   all as string (C#) ");
             // Open must succeed before any Send. Driver, port and baud rate are all given as
             // strings.
-            Cr = MyCom.Open("MICROMAC17",s,"38400");
+            Cr = MyCom.Open("MICROMAC17",ComName,"38400");
             // Return codes are printed as four hex digits so they can be matched with the status
             // bits shown below.
             Output("myCom.Open(\"MICROMAC17\", \"COMxx\", \"38400\")  => ", Cr.ToString("X4")+ "\n\n");
@@ -71,9 +71,9 @@ namespace MiComv2022_MicroMac
             if (Cr != 1) Warning();
             else
                 {   
-                    TroiskeyDN = "Start motor, only if motor is FREE  [Y/N] ?";
+                    Question = "Start motor, only if motor is FREE  [Y/N] ?";
                     // Only the Y key starts motion; any other key goes straight to power off.
-                    if (Ask(TroiskeyDN) == ConsoleKey.Y)
+                    if (Ask(Question) == ConsoleKey.Y)
                        {
                             // HALT comes first and the position is then zeroed, so the later 5010
                             // threshold is measured from this zero.
