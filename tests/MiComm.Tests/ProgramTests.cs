@@ -61,7 +61,7 @@ namespace DaldeTia.Tests
         public void P2_GardeVo_DMAC()
         {
             using StandIn device = new StandIn("DMAC");
-            string output = Session(device, "002_RalteRix/src", "GardeVo", "[Y/N] ?", "[ESC]");
+            string output = Session(device, "RalteRix", "GardeVo", "[Y/N] ?", "[ESC]");
             Assert.Contains("myCom.Reponse        ==> DMAC stand-in v1.0\n", output);
             Assert.DoesNotContain("Bad Status", output);
             Assert.Equal(new[] { "00RVE", "00MRE", "00#TRA :=50", "00#POS := 0", "00MSP 30000", "00MSP 10000",
@@ -69,8 +69,8 @@ namespace DaldeTia.Tests
         }
 
         [Theory]
-        [InlineData("MAC23", "003_FenraRa/src", "FenraRa")]
-        [InlineData("MACEXPERT", "004_TelneVan/src", "TelneVan")]
+        [InlineData("MAC23", "FenraRa", "FenraRa")]
+        [InlineData("MACEXPERT", "TelneVan", "TelneVan")]
         public void P3_P4_FenraRa_and_TelneVan_send_the_same_expert_frames(string driver, string folder, string program)
         {
             using StandIn device = new StandIn(driver);
@@ -84,7 +84,7 @@ namespace DaldeTia.Tests
         public void P5_GalmeTia_MIBL()
         {
             using StandIn device = new StandIn("MIBL");
-            string output = Session(device, "005_MiCom2022MIBL/src", "GalmeTia", "[ESC]");
+            string output = Session(device, "MiCom2022_MIBL", "GalmeTia", "[ESC]");
             Assert.Contains("= 0x0000\n", output);
             Assert.Contains("myCom.Send('R00')  Cr= 0x0001\n", output);
             Assert.Contains("myCom.Reponse = 0000000000\n", output);
@@ -95,7 +95,7 @@ namespace DaldeTia.Tests
         public void P6_BririTro_MICROMAC17_retries_the_refused_move()
         {
             using StandIn device = new StandIn("MICROMAC17");
-            string output = Session(device, "006_MiComv2022MicroMac/src", "BririTro", "[Y/N] ?", "[ESC]");
+            string output = Session(device, "MiComv2022_MicroMac/BririTro", "BririTro", "[Y/N] ?", "[ESC]");
             Assert.Contains("myCom.Send(\"00RV\")  => 0001\n", output);
             Assert.Contains("myCom.DetailCr  = 0020\n", output);
             Assert.Contains("wait 200ms and try again", output);
@@ -108,7 +108,7 @@ namespace DaldeTia.Tests
             Environment.SetEnvironmentVariable("DRIVE_STANDIN_SPEED", "10000000");
             using StandIn fast = new StandIn("MICROMAC17");
             Environment.SetEnvironmentVariable("DRIVE_STANDIN_SPEED", null);
-            output = Session(fast, "006_MiComv2022MicroMac/src", "BririTro", "[Y/N] ?", "[ESC]");
+            output = Session(fast, "MiComv2022_MicroMac/BririTro", "BririTro", "[Y/N] ?", "[ESC]");
             Assert.DoesNotContain("try again", output);
             last = Regex.Match(output, @"Position =(\d+)\n\n\nPower OFF");
             Assert.True(last.Success && int.Parse(last.Groups[1].Value) < 5010, output);
@@ -118,7 +118,7 @@ namespace DaldeTia.Tests
         public void P7_EvvoDex_waits_on_X_Etat()
         {
             using StandIn device = new StandIn("MICROMAC17");
-            string output = Session(device, "007_MiComv2022MicroMac/src", "EvvoDex", "[Y/N] ?", "[ESC]");
+            string output = Session(device, "MiComv2022_MicroMac/EvvoDex", "EvvoDex", "[Y/N] ?", "[ESC]");
             Assert.Contains("myCom.X_Etat = 83\n", output);
             Assert.Matches(@"X_Etat =83\n(?s:.*)X_Etat =81\nthe last X_Etat.b1=0", output);
             Assert.Contains("myCom.Send(\"00MOVE_ON -3000\") =>  myCom.Status= 0000\n", output);
